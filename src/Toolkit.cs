@@ -43,16 +43,16 @@ class Toolkit {
     Console.WriteLine("\n--help | --self-test\nSave CSV: "+App+".exe COMMAND > result.csv");
   }
   private static void Probe(string host,int count,bool watch){
-    double[] v=new double[count];int n=0,Lost=0,max=0;
+    double[] v=new double[count];int n=0,lost=0,max=0;
     Console.WriteLine("timestamp,status,rtt_ms,outage_streak");
     using(var p=new Ping()){for(int i=0;i<count;i++){
-      // Lost is the current run of failed samples and resets on every success. max keeps the
+      // lost is the current run of failed samples and resets on every success. max keeps the
       // longest run.
-      try{var r=p.Send(host,1500);if(r.Status==IPStatus.Success){v[n++]=r.RoundtripTime;Lost=0;}else Lost++;
-      Console.WriteLine(DateTime.UtcNow.ToString("o")+","+r.Status+","+(r.Status==IPStatus.Success?r.RoundtripTime.ToString():"")+","+Lost);}
-      catch(Exception e){Lost++;Console.WriteLine(DateTime.UtcNow.ToString("o")+",Error,,"+Lost);Console.Error.WriteLine(e.Message);}
+      try{var r=p.Send(host,1500);if(r.Status==IPStatus.Success){v[n++]=r.RoundtripTime;lost=0;}else lost++;
+      Console.WriteLine(DateTime.UtcNow.ToString("o")+","+r.Status+","+(r.Status==IPStatus.Success?r.RoundtripTime.ToString():"")+","+lost);}
+      catch(Exception e){lost++;Console.WriteLine(DateTime.UtcNow.ToString("o")+",Error,,"+lost);Console.Error.WriteLine(e.Message);}
       // The sleep is skipped after the final sample, so the run ends without a trailing pause.
-      max=Math.Max(max,Lost);if(i<count-1)Thread.Sleep(watch?1000:200);}}
+      max=Math.Max(max,lost);if(i<count-1)Thread.Sleep(watch?1000:200);}}
     Console.Error.WriteLine("samples={0}; received={1}; loss={2}%; mean_ms={3}; jitter_ms={4}; max_outage_samples={5}",
       count,n,Num(100.0*(count-n)/count),n>0?Num(v.Take(n).Average()):"n/a",n>1?Num(v.Skip(1).Take(n-1).Select((q,i)=>Math.Abs(q-v[i])).Average()):"n/a",max);
   }
