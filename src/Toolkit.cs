@@ -136,7 +136,7 @@ class Toolkit {
     var c=a[0];
     if(App=="NightRoute"&&a.Length>=2){if(c=="probe")Probe(a[1],a.Length>2?Limit(a[2],300):20,false);else if(c=="trace")Trace(a[1],a.Length>2?Limit(a[2],30):20);else throw new ArgumentException("Unknown command");}
     else if(App=="GamePulse"){if(c=="list")Processes();else if(c=="monitor"&&a.Length>=2)Monitor(Limit(a[1],int.MaxValue),a.Length>2?Limit(a[2],3600):30);else throw new ArgumentException("Unknown command");}
-    else if(App=="PacketScope"){if(c=="connections")Connections(false);else if(c=="listeners")Connections(true);else if(c=="connect"&&a.Length>=3)Connect(a[1],Limit(a[2],65535),a.Length>3?Limit(a[3],30):5);else throw new ArgumentException("Unknown command");}
+    else if(App=="PacketScope"){if(c=="connections")Connections(false);else if(c=="listeners")Connections(true);else if(c=="connect"&&a.Length>=3)Connect(a[1],Limit(a[2],IPEndPoint.MaxPort),a.Length>3?Limit(a[3],30):5);else throw new ArgumentException("Unknown command");}
     else if(App=="ResolverRace"&&a.Length>=2){if(c=="system")SystemDns(a[1],a.Length>2?Limit(a[2],30):5);else if(c=="race"&&a.Length>=3)Race(a[1],a.Skip(2).ToArray());else throw new ArgumentException("Unknown command");}
     else if(App=="LinkWatch"){if(c=="watch"&&a.Length>=2)Probe(a[1],a.Length>2?Limit(a[2],3600):30,true);else if(c=="adapters")Adapters();else if(c=="traffic")Traffic(a.Length>1?Limit(a[1],3600):30);else throw new ArgumentException("Unknown command");}
     else throw new ArgumentException("Invalid arguments. Run --help.");
